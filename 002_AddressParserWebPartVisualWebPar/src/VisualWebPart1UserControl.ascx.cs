@@ -1,0 +1,134 @@
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using Parsers;
+using System.Linq;
+
+namespace AddressParserWebPart.VisualWebPart1
+{
+    public class VisualWebPart1UserControl : UserControl
+    {
+        protected TextBox InputText;
+        protected Label NameTitle;
+        protected Label NameFirst;
+        protected Label NameMiddle;
+        protected Label NameLast;
+        protected Label NameSuffix;
+
+        private string[] _knownTitles = new[] { "Mrs", "Mr", "Ms" };
+        private string[] _knownSuffix = new[] { "Jr", "SR", "III", "IV", "Ph.D" };
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+
+        protected void InputTextChanged(object sender, EventArgs e)
+        {
+            var city = Parse(InputText.Text);
+            NameFirst.Text = city.First;
+            NameLast.Text = city.Last;
+            NameMiddle.Text = city.Middle;
+            NameSuffix.Text = city.Suffix;
+            NameTitle.Text = city.Title;
+        }
+
+        public Name Parse(string input)
+        {
+            var name = new Name();
+
+            // A comma anywhere selects "Last, First Middle" order; only the text before the first
+            // comma is the last name.
+            if (input.Contains(","))
+                ExtractLastCommaFirst(input, name);
+            else
+                ExtractFirstLast(input, name);
+
+            return name;
+
+        }
+
+        private void ExtractFirstLast(string input, Name outName)
+        {
+            var workingInput = ExtractTitle(input, outName);
+            workingInput = ExtractSuffix(workingInput, outName);
+
+            // Split never returns an empty array, so case 0 is never reached; doubled spaces yield
+            // empty parts.
+            var nameParts = workingInput.Split(' ');
+
+            switch (nameParts.Length)
+            {
+                case 0: break;
+                case 1: outName.Last = nameParts[0]; break;
+                case 2:
+                    outName.First = nameParts[0];
+                    outName.Last = nameParts[1];
+                    break;
+                default:
+                    outName.First = nameParts[0];
+                    outName.Last = nameParts[nameParts.Length - 1];
+                    // Everything between the first and last part is middle, e.g. "Ann Mary Jo Lee"
+                    // gives Middle "Mary Jo".
+                    outName.Middle = string.Join(" ", nameParts.Skip(1).Take(nameParts.Length - 2).ToArray());
+                    break;
+            }
+        }
+
+        private void ExtractLastCommaFirst(string input, Name outName)
+        {
+            var split = input.Split(',');
+            outName.Last = ExtractSuffix(split[0], outName);
+                // everything up to the first comman
+            var tmpFirst = ExtractTitle(split[1].Trim(), outName);
+                // everything after the first comman
+
+            var hasFirstMiddle = tmpFirst.Split(' ');
+
+            if (hasFirstMiddle.Length > 1)
+            {
+                // the name could be "Last, First M." so we'll deal with this case
+                outName.First = hasFirstMiddle[0];
+                // Only the second word is kept as middle; any further words are dropped.
+                outName.Middle = hasFirstMiddle[1];
+            }
+            else
+            {
+                // we've got "Last, First"
+                outName.First = tmpFirst;
+                outName.Middle = "";
+            }
+        }
+
+        private string ExtractTitle(string input, Name parsingName)
+        {
+            foreach (var knownTitle in _knownTitles)
+            {
+                // Order matters: "Mrs" is tried before "Mr" so "Mrs Smith" is not matched as "Mr".
+                if (input.StartsWith(knownTitle, StringComparison.OrdinalIgnoreCase))
+                {
+                    parsingName.Title = knownTitle;
+                    // Removes the title plus its space wherever it appears, not only at the start;
+                    // a title with no following space stays in the text.
+                    return input.Replace(knownTitle + " ", "");
+                }
+            }
+            return input;
+        }
+
+        private string ExtractSuffix(string input, Name parsingName)
+        {
+            foreach (var knownSufffix in _knownSuffix)
+            {
+                if (input.EndsWith(knownSufffix, StringComparison.OrdinalIgnoreCase))
+                {
+                    parsingName.Suffix = knownSufffix;
+                    // Removes the suffix with its leading space anywhere in the text; a suffix
+                    // written without a space before it stays in.
+                    return input.Replace(" " + knownSufffix, "");
+                }
+            }
+            return input;
+        }
+    }
+}

@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+
+namespace Parsers
+{
+    public class NameParser
+    {
+        //we don't validate that duplicates don't exist in one set and between both
+        private string[] _knownTitles = new[] {"Mr", "Mrs", "Ms", "Dr"};
+        //** Watch out for suffixes that are duplicated in titles: Dr will fail
+        private string[] _knownSuffix = new[] {"Jr", "SR", "III", "IV", "Ph.D", "Esq"};
+        
+        public NameParser()
+        {
+            
+        }
+
+        public NameParser(string[] titles, string[] suffixes)
+        {
+            _knownTitles = titles;
+            _knownSuffix = suffixes;
+        }
+
+        public Name Parse(string input)
+        {
+            Name name = new Name();
+            //assumes lastname, firstname, middleinitial or lastname, firstname[, title]
+            if (input.Contains(','))
+            {
+                ExtractLastCommaFirst(input, name);
+            }
+            else //assumes firstname middlename lastname,  firstname lastname[,title]
+            {
+                ExtractFirstLast(input, name);
+            }
+
+            return name;
+        }
+
+        private void ExtractFirstLast(string input, Name outName)
+        {
+            var partial = ExtractTitle(input, outName);
+
+            partial = ExtractSuffix(partial, outName);
+            
+            // Splitting on single spaces keeps empty pieces, so a leading space from title removal
+            // makes pieces[0] empty: "Dr John Smith" gives First "", Middle "John", Last "Smith".
+            string[] pieces = partial.Split(' ');
+
+            switch (pieces.Length)
+            {
+                case 0:
+                    break;
+                case 1:
+                    outName.Last = pieces[0];
+                    break;
+                case 2:
+                    outName.First = pieces[0];
+                    outName.Last = pieces[1];
+                    break;
+                default:
+
+                    outName.First = pieces[0];
+                    outName.Last = pieces[pieces.Length - 1];
+                    outName.Middle = string.Join(" ", pieces.Skip(1).Take(pieces.Length-2).ToArray());
+                    break;
+            }
+        }
+
+        private void ExtractLastCommaFirst(string input, Name outName)
+        {
+            //split into ln fn mi where mi may contain whitespace
+            string[] first = input.Split(',');
+
+            outName.Last = ExtractSuffix(first[0], outName);
+
+            // Needs at least one comma, which Parse guarantees; anything after a second comma is
+            // ignored.
+            string firstAndMiddle = ExtractTitle(first[1], outName);
+
+            string[] fm = firstAndMiddle.Split(' ');
+
+            if (fm.Length > 1)
+            {
+                outName.First = fm[0];
+                // Only the second word is kept as the middle name; further words are dropped.
+                outName.Middle = fm[1];
+            }
+            else
+            {
+                outName.First = firstAndMiddle;
+                outName.Middle = "";
+            }
+        }
+
+        //returns all but the title
+        private string ExtractTitle(string input, Name parsingName)
+        {
+            // The first title in array order that prefixes the input wins, so a shorter title
+            // listed before a longer one that starts with it takes the match.
+            foreach (var title in _knownTitles)
+            {
+                if(input.StartsWith(title, StringComparison.OrdinalIgnoreCase))
+                {
+                    parsingName.Title = title;
+                    // Replace removes every occurrence of the title, not only the leading one, and
+                    // leaves the following space, so the remainder starts with a space.
+                    return input.Replace(title, "");
+                }
+            }
+
+            return input;
+        }
+
+        //we don't want to trim
+        //returns all but the suffix
+        private string ExtractSuffix(string input, Name parsingName)
+        {
+            foreach (var suffix in _knownSuffix)
+            {
+                if (input.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                {
+                    parsingName.Suffix = suffix;
+                    // Replace removes every occurrence, so "Ivanov IV" loses both "IV" matches and
+                    // stored Suffix keeps the list's casing, not the input's.
+                    return input.Replace(suffix, "");
+                }
+            }
+
+            return input;
+        }
+    }
+}
