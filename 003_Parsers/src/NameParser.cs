@@ -43,8 +43,8 @@ namespace Parsers
 
             partial = ExtractSuffix(partial, outName);
             
-            // Splitting on single spaces keeps empty pieces, so a leading space from title removal
-            // makes pieces[0] empty: "Dr John Smith" gives First "", Middle "John", Last "Smith".
+            // Title and suffix are removed with their spaces, so "Dr John Smith" gives First "John"
+            // and Last "Smith"; splitting on single spaces still keeps empty pieces of doubled spaces.
             string[] pieces = partial.Split(' ');
 
             switch (pieces.Length)
@@ -75,8 +75,8 @@ namespace Parsers
             outName.Last = ExtractSuffix(first[0], outName);
 
             // Needs at least one comma, which Parse guarantees; anything after a second comma is
-            // ignored.
-            string firstAndMiddle = ExtractTitle(first[1], outName);
+            // ignored. The part after the comma is trimmed, so "Smith, John" gives First "John".
+            string firstAndMiddle = ExtractTitle(first[1].Trim(), outName);
 
             string[] fm = firstAndMiddle.Split(' ');
 
@@ -103,9 +103,9 @@ namespace Parsers
                 if(input.StartsWith(title, StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Title = title;
-                    // Replace removes every occurrence of the title, not only the leading one, and
-                    // leaves the following space, so the remainder starts with a space.
-                    return input.Replace(title, "");
+                    // Removes the title with its following space wherever it appears, not only the
+                    // leading one; a title with no following space stays in the text.
+                    return input.Replace(title + " ", "");
                 }
             }
 
@@ -121,9 +121,9 @@ namespace Parsers
                 if (input.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Suffix = suffix;
-                    // Replace removes every occurrence, so "Ivanov IV" loses both "IV" matches and
-                    // stored Suffix keeps the list's casing, not the input's.
-                    return input.Replace(suffix, "");
+                    // Removes the suffix with its leading space wherever it appears; stored Suffix
+                    // keeps the list's casing, not the input's.
+                    return input.Replace(" " + suffix, "");
                 }
             }
 

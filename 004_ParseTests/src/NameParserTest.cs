@@ -143,7 +143,7 @@ namespace ParseTests
             // Only the Items of the "NameSuffixes" list are faked; they return the single item
             // built above, so that item is the only suffix source the parser can see.
             Isolate.WhenCalled(() => mockedSite.OpenWeb().Lists["NameSuffixes"].Items).WillReturnCollectionValuesOf(new List<SPListItem> { suffixItem });
-            var nameParser = ParserFactories.SharePointNameParser(mockedSite.RootWeb);
+            var nameParser = ParserFactories.SharePointNameParser(mockedSite);
 
             //Act
             Name result = nameParser.Parse("SPTitle");
