@@ -10,7 +10,6 @@ namespace TypeMock.CLI.Common
 	using System.EnterpriseServices.Internal;
 
 	using TypeMock;
-	using TypeMock.Api;
 	using TypeMock.Deploy;
 
 	/// <summary>
