@@ -34,7 +34,7 @@ namespace TypeMockTests
             foreach (string key in ClassKeys) Save(Registry.ClassesRoot, key);
             Gac = Path.Combine(Path.GetTempPath(), "gac-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("GAC_ROOT", Gac);
-            string stubs = Path.GetFullPath(Path.Combine(Output, "../../../../../stubs/bin"));
+            string stubs = Path.GetFullPath(Path.Combine(Output, "../../../../../stubs/system32"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + variables["PATH"]);
             Log.OnLogMessage += LogMessage;
             Log.OnLogError += Logged.Add;
