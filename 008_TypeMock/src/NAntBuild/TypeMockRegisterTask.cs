@@ -77,7 +77,7 @@ namespace TypeMock.NAntBuild
                 }
             }
 
-			if (retVal == CoreEnum.Success )
+			if (retVal == CoreEnum.Fine )
 			{
 				core.CompanyName = _company;
 				core.License = _license;
