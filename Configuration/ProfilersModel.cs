@@ -33,13 +33,6 @@ namespace Configuration
 
         public bool Enabled
         {
-            get
-            {
-                using (RegistryKey key = ProductKey())
-                {
-                    return Convert.ToInt32(key.GetValue(LinkEnabledValue, 0)) != 0;
-                }
-            }
             set
             {
                 using (RegistryKey key = ProductKey())
