@@ -6,7 +6,7 @@ namespace Parsers
     public class NameParser
     {
         //we don't validate that duplicates don't exist in one set and between both
-        private string[] _knownTitles = new[] {"Mr", "Mrs", "Ms", "Dr"};
+        private string[] _knownTitles = new[] {"Mrs", "Mr", "Ms", "Dr"};
         //** Watch out for suffixes that are duplicated in titles: Dr will fail
         private string[] _knownSuffix = new[] {"Jr", "SR", "III", "IV", "Ph.D", "Esq"};
         
@@ -96,8 +96,8 @@ namespace Parsers
         //returns all but the title
         private string ExtractTitle(string input, Name parsingName)
         {
-            // The first title in array order that prefixes the input wins, so a shorter title
-            // listed before a longer one that starts with it takes the match.
+            // The first title in array order that prefixes the input wins, so the default list puts
+            // "Mrs" before "Mr"; an injected list must likewise put a longer title first.
             foreach (var title in _knownTitles)
             {
                 if(input.StartsWith(title, StringComparison.OrdinalIgnoreCase))

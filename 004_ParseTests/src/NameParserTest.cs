@@ -47,6 +47,13 @@ namespace ParseTests
         }
 
         [TestMethod]
+        public void NameParser_CanExtractLongerTitleThatStartsWithShorter()
+        {
+            Name result = new NameParser().Parse("Mrs Ann Lee Jr");
+            Assert.AreEqual("Mrs|Ann||Lee|Jr", string.Join("|", result.Title, result.First, result.Middle, result.Last, result.Suffix));
+        }
+
+        [TestMethod]
         public void NameParser_CanExtractLastCommaFirst()
         {
             NameParser nameParser = new NameParser();
