@@ -16,8 +16,8 @@ namespace AddInTests
     {
         public class FirstButton : AddinButtonBase
         {
-            public bool Connected;
-            public override void OnConnect() { Connected = true; }
+            public static int Connections;
+            public override void OnConnect() { Connections++; }
             public override void Execute() { }
         }
 
@@ -81,11 +81,12 @@ namespace AddInTests
         [TestMethod]
         public void PlacedButton_IsRegisteredConnectedAndFoundByCommandName()
         {
+            FirstButton.Connections = 0;
             var menu = Place(ide.LoadAddIn("Typemock.Addin2005.Connect"), "Typemock", typeof(FirstButton));
 
             var button = (FirstButton)AddinButtonRegistry.GetActionByName("Typemock.Addin2005.Connect.FirstButton");
 
-            Assert.IsTrue(button.Connected);
+            Assert.AreEqual(1, FirstButton.Connections);
             Assert.AreEqual("FirstButton text", button.RelatedButton.Caption);
             Assert.AreSame(menu, button.ParentCommandBar);
             CollectionAssert.AreEqual(new[] { "FirstButton text" }, ide.Captions(menu.CommandBar));

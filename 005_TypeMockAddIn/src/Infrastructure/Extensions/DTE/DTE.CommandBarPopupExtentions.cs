@@ -36,9 +36,10 @@ namespace TypeMock.AddIn.Infrastructure.Extensions.DTE
                 {
                 }
 
-                // A newly created command gets a fresh button here, and then execution continues
-                // into the caption search below.
+                // A newly created command gets a fresh button here, registered once; the caption
+                // search below is only for a command that already existed.
                 CreateCommandButton(commandBar, iconName, addinActionType, context, location, visuals, command);
+                return;
             }
 
             foreach (var item in commandBar.Controls)
