@@ -31,10 +31,5 @@ namespace Configuration
         {
             return root.OpenSubKey(path.TrimStart('\\'), writable);
         }
-
-        public static void DeleteSubKey(RegistryKey key, string name, bool throwOnMissingSubKey)
-        {
-            key.DeleteSubKey(name, throwOnMissingSubKey);
-        }
     }
 }

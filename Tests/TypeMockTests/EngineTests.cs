@@ -94,6 +94,7 @@ namespace TypeMockTests
                 Assert.AreEqual(earlier + "\\", GetValue("InstallDir"));
                 Assert.AreEqual("4.0.0.1", GetValue("CurrentVersion"));
                 Assert.IsNull(GetValue("InstallDirBak"));
+                Assert.IsNull(GetValue("AutoDeployedTypeMock"));
             }
             finally
             {

@@ -277,9 +277,8 @@ namespace TypeMock.Deploy
 					output += ex.Message + "\n";
 				}
 
-				// The name is a value under key, not a subkey, and false suppresses the error when
-				// no such subkey exists.
-				RegistryAccess.DeleteSubKey(key, valueName, false);
+				// The name is a value under key; false suppresses the error when it is already gone.
+				key.DeleteValue(valueName, false);
 
 			}
 			else

@@ -272,9 +272,8 @@ namespace TypeMock.Deploy
 				{
 					result += e.Message + "\n";
 				}
-				// Deletes a subkey named after the value; the value itself stays until CleanUp or
-				// the next Deploy.
-				RegistryAccess.DeleteSubKey (key, valueName, false);
+				// Deletes the value, so the machine no longer reads as auto-deployed.
+				key.DeleteValue (valueName, false);
 			}
 			else
 			{
