@@ -104,13 +104,12 @@ namespace AddressParserWebPart.VisualWebPart1
         {
             foreach (var knownTitle in _knownTitles)
             {
-                // Order matters: "Mrs" is tried before "Mr" so "Mrs Smith" is not matched as "Mr".
-                if (input.StartsWith(knownTitle, StringComparison.OrdinalIgnoreCase))
+                // A title is the input's whole first word, in any case, so "Mrinal" is no "Mr".
+                if ((input + " ").StartsWith(knownTitle + " ", StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Title = knownTitle;
-                    // Removes the title plus its space wherever it appears, not only at the start;
-                    // a title with no following space stays in the text.
-                    return input.Replace(knownTitle + " ", "");
+                    // Removes only the leading title and the spaces after it.
+                    return input.Substring(knownTitle.Length).TrimStart();
                 }
             }
             return input;
@@ -123,9 +122,8 @@ namespace AddressParserWebPart.VisualWebPart1
                 if (input.EndsWith(knownSufffix, StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Suffix = knownSufffix;
-                    // Removes the suffix with its leading space anywhere in the text; a suffix
-                    // written without a space before it stays in.
-                    return input.Replace(" " + knownSufffix, "");
+                    // Removes only the trailing suffix, in any case, and the spaces before it.
+                    return input.Substring(0, input.Length - knownSufffix.Length).TrimEnd();
                 }
             }
             return input;

@@ -96,16 +96,15 @@ namespace Parsers
         //returns all but the title
         private string ExtractTitle(string input, Name parsingName)
         {
-            // The first title in array order that prefixes the input wins, so the default list puts
-            // "Mrs" before "Mr"; an injected list must likewise put a longer title first.
+            // A title is the input's whole first word, in any case, so "Drew" is no "Dr" and "Mrs"
+            // no "Mr".
             foreach (var title in _knownTitles)
             {
-                if(input.StartsWith(title, StringComparison.OrdinalIgnoreCase))
+                if((input + " ").StartsWith(title + " ", StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Title = title;
-                    // Removes the title with its following space wherever it appears, not only the
-                    // leading one; a title with no following space stays in the text.
-                    return input.Replace(title + " ", "");
+                    // Removes only the leading title and the spaces after it.
+                    return input.Substring(title.Length).TrimStart();
                 }
             }
 
@@ -121,9 +120,9 @@ namespace Parsers
                 if (input.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 {
                     parsingName.Suffix = suffix;
-                    // Removes the suffix with its leading space wherever it appears; stored Suffix
-                    // keeps the list's casing, not the input's.
-                    return input.Replace(" " + suffix, "");
+                    // Removes only the trailing suffix, in any case, and the spaces before it; stored
+                    // Suffix keeps the list's casing, not the input's.
+                    return input.Substring(0, input.Length - suffix.Length).TrimEnd();
                 }
             }
 

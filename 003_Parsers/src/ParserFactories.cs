@@ -27,10 +27,11 @@ namespace Parsers
 
         public static NameParser SharePointNameParser(SPSite site)
         {
-            // The opened web is never disposed here, so each call holds its resources until
-            // collected.
-            SPWeb web = site.OpenWeb();
-            return SharePointNameParser(web);
+            // The parser holds copies of the lists' strings, so the opened web is disposed here.
+            using (SPWeb web = site.OpenWeb())
+            {
+                return SharePointNameParser(web);
+            }
 
         }
     }

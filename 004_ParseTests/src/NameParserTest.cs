@@ -54,6 +54,15 @@ namespace ParseTests
         }
 
         [TestMethod]
+        public void NameParser_TitleIsAWholeWordAndTitleAndSuffixMatchInAnyCase()
+        {
+            Name drew = new NameParser().Parse("Drew Smith");
+            Assert.AreEqual("|Drew||Smith|", string.Join("|", drew.Title, drew.First, drew.Middle, drew.Last, drew.Suffix));
+            Name lower = new NameParser().Parse("dr john smith jr");
+            Assert.AreEqual("Dr|john||smith|Jr", string.Join("|", lower.Title, lower.First, lower.Middle, lower.Last, lower.Suffix));
+        }
+
+        [TestMethod]
         public void NameParser_CanExtractLastCommaFirst()
         {
             NameParser nameParser = new NameParser();
@@ -62,6 +71,9 @@ namespace ParseTests
             Name result = nameParser.Parse("Smith,John");
             Assert.AreEqual("John", result.First);
             Assert.AreEqual("Smith", result.Last);
+            // With a space after the comma, a title there is still found.
+            result = nameParser.Parse("Smith, Dr John Q");
+            Assert.AreEqual("Dr|John|Q|Smith", string.Join("|", result.Title, result.First, result.Middle, result.Last));
         }
 
         #region "CanExtractNames"

@@ -20,6 +20,8 @@ namespace ParseTests
             AssertName(control.Parse("Mrs Ann Lee Jr"), "Mrs", "Ann", "", "Lee", "Jr");
             AssertName(control.Parse("Lee, Ann M"), "", "Ann", "M", "Lee", "");
             AssertName(control.Parse("Lee"), "", "", "", "Lee", "");
+            AssertName(control.Parse("mrs ann lee jr"), "Mrs", "ann", "", "lee", "Jr");
+            AssertName(control.Parse("Mrinal Sen"), "", "Mrinal", "", "Sen", "");
         }
     }
 }

@@ -104,6 +104,12 @@ namespace AddInTests
             Assert.AreEqual(1, menu.Controls.Count);
             var second = (FirstButton)AddinButtonRegistry.GetActionByName("Typemock.Addin2005.Connect.FirstButton");
             Assert.AreSame(first.RelatedButton, second.RelatedButton);
+
+            // An add-in under another ProgID finds its own existing command too.
+            var other = ide.LoadAddIn("Other.Connect");
+            var otherMenu = Place(other, "Other", typeof(SecondButton));
+            CommandBarPopupExtensions.CreateCommandAndButtonWithIcon(otherMenu, "SecondButton", "SecondButton text", "", null, typeof(SecondButton), Context(other, typeof(SecondButton)), 1, ButtonVisuals.None);
+            Assert.AreEqual(1, otherMenu.Controls.Count);
         }
 
         [TestMethod]

@@ -14,8 +14,8 @@ namespace TypeMock.AddIn.Infrastructure.Extensions.DTE
             string buttonDescription, string iconName, Type addinActionType, AddinCreatorContext context, int location, ButtonVisuals visuals)
         {
             // An existing command is reused, so reloading does not try to add a duplicate named
-            // command.
-            Command command = Commands2Extensions.TryGetCommand(context.Commands, context.ItemToAdd.ButtonType.Name, "Typemock.Addin2005.Connect");
+            // command; it is looked up under the name AddNamedCommand2 gives it: ProgID.name.
+            Command command = Commands2Extensions.TryGetCommand(context.Commands, name, context.AddInInstance.ProgID);
             object[] contextGuids = null;
 
             if (command == null)
