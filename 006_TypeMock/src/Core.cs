@@ -639,7 +639,7 @@ namespace TypeMock
 			}
 			finally
 			{
-				registry.Close();
+				if (registry != null) registry.Close();
 			}
 			return version;
 		}
@@ -931,9 +931,10 @@ namespace TypeMock
 			}
 			set
 			{
-				RegistryKey key = Key(true);
-				key.SetValue("VSLogLevel", value ? "3" : "0");
-				key.Close();
+				using (RegistryKey key = Key(true))
+				{
+					if (key != null) key.SetValue("VSLogLevel", value ? "3" : "0");
+				}
 			}
 		}
 
@@ -963,9 +964,10 @@ namespace TypeMock
 			}
 			set
 			{
-				RegistryKey key = Key(true);
-				key.SetValue("VSLogDir", value);
-				key.Close();
+				using (RegistryKey key = Key(true))
+				{
+					if (key != null) key.SetValue("VSLogDir", value);
+				}
 			}
 		}
 
@@ -1003,6 +1005,7 @@ namespace TypeMock
 				if(IsAutoReg)
 				{
 					System.Environment.SetEnvironmentVariable("EnableLicensePopUp", value ? "Enable" : "Disable");
+					return;
 				}
 
 				RegistryKey key = Key(true);
@@ -1096,7 +1099,10 @@ namespace TypeMock
 
 		public static bool IsReinstallingSameVersion()
 		{
-			Version installed = new Version(Core.GetVersionFromRegistry());
+			// With no version registered, nothing is being reinstalled.
+			string registered = Core.GetVersionFromRegistry();
+			if (registered == null) return false;
+			Version installed = new Version(registered);
 			Version current = Assembly.GetExecutingAssembly().GetName().Version;
 			installed = new Version(installed.Major, installed.Minor, installed.Build);
 			current = new Version(current.Major, current.Minor, current.Build);

@@ -74,6 +74,16 @@ namespace TypeMockTests
                 Assert.AreEqual(0, key.GetValueNames().Length);
             }
             Assert.AreEqual(0, Directory.GetFiles(Gac, "*.dll", SearchOption.AllDirectories).Length);
+
+            // A deploy whose backups are gone, as an earlier version's undeploy left it, is cleaned up too.
+            Register("-", "x", true).Execute();
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ProductKey, true))
+            {
+                key.DeleteValue("InstallDirBak");
+                key.DeleteValue("CurrentVersionBak");
+            }
+            Assert.IsTrue(new TypeMockStop { Undeploy = true }.Execute());
+            Assert.IsNull(GetValue("AutoDeployedTypeMock"));
         }
 
         [TestMethod]
@@ -86,6 +96,8 @@ namespace TypeMockTests
             SetValues(Registry.LocalMachine, ProductKey, "InstallDir", earlier + "\\", "CurrentVersion", "4.0.0.1");
             try
             {
+                // Deployed twice, as on each build, with no undeploy between.
+                Register("-", "x", true).Execute();
                 Register("-", "x", true).Execute();
 
                 new TypeMockStop { Undeploy = true }.Execute();
@@ -100,6 +112,21 @@ namespace TypeMockTests
             {
                 Directory.Delete(earlier, true);
             }
+        }
+
+        [TestMethod]
+        public void Core_NoVersionRegisteredAndAutoRegistration_ReadAndWriteNoRegistry()
+        {
+            Type core = typeof(TypeMockRegister).Assembly.GetType("TypeMock.Core");
+            Registry.LocalMachine.DeleteSubKeyTree(ProductKey, false);
+            SetValues(Registry.LocalMachine, ProductKey, "InstallDir", Output);
+
+            Assert.IsFalse((bool)core.GetMethod("IsReinstallingSameVersion").Invoke(null, null));
+
+            Environment.SetEnvironmentVariable("TMOCK_NO_REGISTRY", "1");
+            core.GetProperty("ShowLicensePopUp").SetValue(Activator.CreateInstance(core), false);
+            Assert.AreEqual("Disable", Environment.GetEnvironmentVariable("EnableLicensePopUp"));
+            Assert.IsNull(GetValue("EnableLicensePopUp"));
         }
 
         [TestMethod]

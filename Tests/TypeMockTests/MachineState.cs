@@ -17,7 +17,7 @@ namespace TypeMockTests
         protected const string ProductKey = @"SOFTWARE\TypeMock\TypeMock.NET";
         protected const string EngineServerKey = @"CLSID\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\InprocServer32";
         protected const string PartCoverKey = @"CLSID\{717FF691-2ADF-4AC0-985F-1DD3C42FDF90}";
-        static readonly string[] Variables = { "Cor_Enable_Profiling", "COR_PROFILER", "COMPLUS_Version", "TMOCK_BUILD", "TMOCK_VERBOSE", "TMOCK_LOGPATH", "GAC_ROOT", "PATH" };
+        static readonly string[] Variables = { "Cor_Enable_Profiling", "COR_PROFILER", "COMPLUS_Version", "TMOCK_BUILD", "TMOCK_VERBOSE", "TMOCK_LOGPATH", "GAC_ROOT", "PATH", "TMOCK_NO_REGISTRY", "EnableLicensePopUp" };
         static readonly string[] ClassKeys = { EngineServerKey, PartCoverKey };
 
         readonly Dictionary<string, string> variables = new Dictionary<string, string>();

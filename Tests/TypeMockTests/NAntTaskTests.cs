@@ -48,6 +48,18 @@ namespace TypeMockTests
         }
 
         [TestMethod]
+        public void RegisterTask_AutoDeployTwice_KeepsTheEarlierInstallsBackup()
+        {
+            SetValues(Microsoft.Win32.Registry.LocalMachine, ProductKey, "InstallDir", "/earlier/", "CurrentVersion", "4.0.0.1");
+
+            new TypeMockRegisterTask { License = "-", Company = "x", AutoDeploy = true }.Execute();
+            new TypeMockRegisterTask { License = "-", Company = "x", AutoDeploy = true }.Execute();
+
+            Assert.AreEqual("/earlier/", GetValue("InstallDirBak"));
+            Assert.AreEqual("4.0.0.1", GetValue("CurrentVersionBak"));
+        }
+
+        [TestMethod]
         public void RegisterTask_AutoDeployWithAMissingFile_ThrowsNamingIt()
         {
             string namespaces = Path.Combine(Output, "namespaces.dat");

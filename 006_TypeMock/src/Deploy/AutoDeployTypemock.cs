@@ -60,8 +60,9 @@ namespace TypeMock.Deploy
 				}
 
 				// The previous install folder and version are copied before
-				// WriteSettingsToRegistry overwrites them, so a later uninstall can restore them.
-				BackupOldValues(key);
+				// WriteSettingsToRegistry overwrites them, so a later uninstall can restore them; a
+				// repeated deploy keeps the copy of the install from before the first one.
+				if (WasNotAutoDeployed(key)) BackupOldValues(key);
  
 				Publish publisher = new Publish();
                 
@@ -78,8 +79,8 @@ namespace TypeMock.Deploy
 				publisher.GacInstall(pathToInterceptorsDll);
 
 				
-				// The paths are saved only after both GAC installs succeed, so a failed deploy
-				// leaves no auto-deploy marker behind.
+				// The paths are saved only after both GAC installs succeed, so a missing file or a
+				// failed GAC install leaves no auto-deploy marker behind.
 				version = Utils.WriteSettingsToRegistry(key, directory);
                 
 				// save these settings for unpublish
@@ -88,10 +89,9 @@ namespace TypeMock.Deploy
 				
 
 				
-				// The return codes are ignored, so a failed registration does not stop the deploy
-				// or change the returned version.
-				MockWeaver_DllRegisterServer();
-				ProfileLinker_DllRegisterServer();
+				// Both are registered; a failed registration (an error HRESULT) fails the deploy.
+				if (MockWeaver_DllRegisterServer() < 0 | ProfileLinker_DllRegisterServer() < 0)
+					throw new DeployException("*** Typemock Isolator Cannot be deployed, its profiler could not be registered");
 
 			}
 			finally
@@ -248,10 +248,9 @@ namespace TypeMock.Deploy
 
 		static bool NoPreviousInstallation(RegistryKey key)
 		{
-			// A missing value would make ToString throw here. Only an empty string is treated as
-			// no previous installation.
-			string installDir = key.GetValue(INSTALL_DIRECTORY_BACKUP_VALUE_NAME, null).ToString();
-			string version    = key.GetValue(CURRENT_VERSION_BACKUP_VALUE_NAME, null).ToString();
+			// A missing or empty backup is treated as no previous installation.
+			string installDir = key.GetValue(INSTALL_DIRECTORY_BACKUP_VALUE_NAME, string.Empty).ToString();
+			string version    = key.GetValue(CURRENT_VERSION_BACKUP_VALUE_NAME, string.Empty).ToString();
 
 			return ((installDir == String.Empty) || version == String.Empty);
 		}

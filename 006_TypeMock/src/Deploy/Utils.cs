@@ -69,18 +69,20 @@ namespace TypeMock.Deploy
 
         internal static bool RegisterDll(string dllpath)
         {
-            Process process = new Process();
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            // The path is quoted because the system folder path may contain spaces.
-            startInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
-            startInfo.Arguments = "/s \"" + dllpath + "\"";
-            startInfo.CreateNoWindow = true;
-            startInfo.UseShellExecute = false;
-            process.StartInfo = startInfo;
-            process.Start();
-            // This waits at most 2000 ms. A false result means regsvr32 is still running, not that
-            // it failed. Its exit code is never checked.
-            return process.WaitForExit((int)TimeSpan.FromSeconds(2).TotalMilliseconds);
+            using (Process process = new Process())
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                // The path is quoted because the system folder path may contain spaces.
+                startInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
+                startInfo.Arguments = "/s \"" + dllpath + "\"";
+                startInfo.CreateNoWindow = true;
+                startInfo.UseShellExecute = false;
+                process.StartInfo = startInfo;
+                process.Start();
+                // This waits at most 2000 ms. A false result means regsvr32 is still running or
+                // exited with an error code.
+                return process.WaitForExit((int)TimeSpan.FromSeconds(2).TotalMilliseconds) && process.ExitCode == 0;
+            }
         }
 
         internal static void RegisterIsolatorProfilerDlls(string installDir)

@@ -59,8 +59,8 @@ namespace TypeMock.Deploy
 				}
 				
 				// Previous InstallDir and CurrentVersion must be saved before
-				// WriteSettingsToRegistry overwrites them.
-				BackupOldValues (autoDeployedKey); 
+				// WriteSettingsToRegistry overwrites them; a repeated deploy keeps the first copy.
+				if (WasNotAutoDeployed (autoDeployedKey)) BackupOldValues (autoDeployedKey); 
 				Publish publisher = new Publish();
 				string typeMock = Path.Combine (sourceDirectory, TYPEMOCK_DLL);
 				// Any earlier auto-deployed copy is removed from the GAC first; on a first deploy
@@ -79,10 +79,10 @@ namespace TypeMock.Deploy
 				RegistryAccess.SetNamedValue (autoDeployedKey, "AutoDeployedTypeMock", typeMock); 
 				RegistryAccess.SetNamedValue (autoDeployedKey, "AutoDeployedInterceptors", interceptors); 
 				
-				// These entry points resolve to the DLLs next to this assembly; their return codes
-				// are not checked.
-				MockWeaver_DllRegisterServer();
-				ProfileLinker_DllRegisterServer();
+				// These entry points resolve to the DLLs next to this assembly; an error HRESULT
+				// from either fails the deploy.
+				if (MockWeaver_DllRegisterServer() < 0 | ProfileLinker_DllRegisterServer() < 0)
+					throw new DeployException("*** Typemock Isolator Cannot be deployed, its profiler could not be registered");
 			}
 			finally
 			{
@@ -244,10 +244,10 @@ namespace TypeMock.Deploy
 
 		private static bool NoPreviousInstallation(RegistryKey key)
 		{
-			// Deploy always writes both backups, empty when nothing was installed, so empty means
-			// no earlier install.
-			string oldInstallDir = key.GetValue (INSTALL_DIRECTORY_BACKUP_VALUE_NAME, null).ToString (); 
-			string oldCurrentVersion = key.GetValue (CURRENT_VERSION_BACKUP_VALUE_NAME, null).ToString();  
+			// Deploy writes both backups, empty when nothing was installed, so a missing or empty
+			// backup means no earlier install.
+			string oldInstallDir = key.GetValue (INSTALL_DIRECTORY_BACKUP_VALUE_NAME, string.Empty).ToString (); 
+			string oldCurrentVersion = key.GetValue (CURRENT_VERSION_BACKUP_VALUE_NAME, string.Empty).ToString();  
 			if (oldInstallDir == string.Empty || oldCurrentVersion == string.Empty)
 			{
 				return true; 

@@ -57,18 +57,20 @@ namespace TypeMock.Deploy
 
 		internal static bool RegisterDll(string dllpath)
 		{
-			System.Diagnostics.Process process = new Process();
-			ProcessStartInfo info = new ProcessStartInfo();
-			info.FileName =	"\"" + Path.Combine (
-				Environment.GetFolderPath(Environment.SpecialFolder.System),"regsvr32.exe") + "\"";  
-			info.Arguments = "/s \"" + dllpath + "\"";
-			info.CreateNoWindow = true; 
-			info.UseShellExecute = false; 
-			process.StartInfo = info;
-			process.Start();
-			// Returns false if regsvr32 is still running after 2 seconds; the exit code is not
-			// read.
-			return process.WaitForExit (2000);
+			using (System.Diagnostics.Process process = new Process())
+			{
+				ProcessStartInfo info = new ProcessStartInfo();
+				info.FileName =	"\"" + Path.Combine (
+					Environment.GetFolderPath(Environment.SpecialFolder.System),"regsvr32.exe") + "\"";  
+				info.Arguments = "/s \"" + dllpath + "\"";
+				info.CreateNoWindow = true; 
+				info.UseShellExecute = false; 
+				process.StartInfo = info;
+				process.Start();
+				// Returns false if regsvr32 is still running after 2 seconds or exited with an error
+				// code.
+				return process.WaitForExit (2000) && process.ExitCode == 0;
+			}
 		}
 
 		internal static void RegisterIsolatorProfilerDlls (string installDir)

@@ -218,13 +218,14 @@ namespace TypeMock.NAntBuild
 
         }
         /// <summary>
-        /// Reads the directory of the COM server registered under this CLSID; throws if the key is
-        /// missing, because keyCLSID is then null.
+        /// Reads the directory of the COM server registered under this CLSID, or null when the key
+        /// is missing.
         /// </summary>
         public string GetTypeMockDir()
         {
             RegistryKey keyClassRoot = Registry.ClassesRoot;
             RegistryKey keyCLSID = Configuration.RegistryAccess.OpenSubKey ( keyClassRoot , "\\CLSID\\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\\InprocServer32" , false );
+            if ( keyCLSID == null ) return null;
             string str = ( string )keyCLSID.GetValue ( "" );
             keyClassRoot.Close ();
             keyCLSID.Close ();

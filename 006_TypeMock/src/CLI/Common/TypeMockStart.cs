@@ -160,14 +160,15 @@ namespace TypeMock.CLI.Common
 		}
 
 		/// <summary>
-		/// Reads the default value of the registered in-process server and returns its folder; a
-		/// missing key makes typeMockDir null.
+		/// Reads the default value of the registered in-process server and returns its folder, or
+		/// null when that server is not registered.
 		/// </summary>
 		public string GetTypeMockDir()
 		{
 			RegistryKey classesRootkey = Registry.ClassesRoot;
 
 			RegistryKey typeMockDir = RegistryAccess.OpenSubKey(classesRootkey,@"\CLSID\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\InprocServer32", false);
+			if (typeMockDir == null) return null;
 			string path = (string)typeMockDir.GetValue("");
 
 			classesRootkey.Close();

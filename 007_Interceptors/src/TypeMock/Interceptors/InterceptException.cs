@@ -32,10 +32,11 @@ namespace TypeMock.Interceptors
         }
         public void OnExceptionCreated()
         {
-            // The field is read twice without a local copy, so an unsubscribe between the check
-            // and the call could make the invoke hit null.
-            if (ExceptionCreatedEvent != null)
-              ExceptionCreatedEvent(this);
+            // The field is read once into a local, so an unsubscribe on another thread cannot
+            // make the invoke hit null.
+            ExceptionCreatedHandler handler = ExceptionCreatedEvent;
+            if (handler != null)
+              handler(this);
         }
         #endregion
 
