@@ -93,6 +93,9 @@ namespace TypeMockTests
             Directory.CreateDirectory(earlier);
             File.Copy(Path.Combine(Output, "TypeMock.dll"), Path.Combine(earlier, "TypeMock.dll"));
             File.Copy(Path.Combine(Output, "TypeMock.Interceptors.dll"), Path.Combine(earlier, "TypeMock.Interceptors.dll"));
+            Directory.CreateDirectory(Path.Combine(earlier, "x86"));
+            foreach (string profiler in new[] { "ProfileLinker.dll", "MockWeaver.dll" })
+                File.Copy(Path.Combine(Output, profiler), Path.Combine(earlier, "x86", profiler));
             SetValues(Registry.LocalMachine, ProductKey, "InstallDir", earlier + "\\", "CurrentVersion", "4.0.0.1");
             try
             {

@@ -168,13 +168,13 @@ namespace TypeMock.Deploy
 
 			RestoreIsolatorRegistry(key, installDir);
 			
-			Utils.RegisterIsolatorProfilerDlls(installDir);
+			bool registered = Utils.RegisterIsolatorProfilerDlls(installDir);
 
 			// publish the original dlls
 			publisher.GacInstall(System.IO.Path.Combine(installDir, TYPEMOCK_DLL));
 			publisher.GacInstall(System.IO.Path.Combine(installDir, TYPEMOCK_INTERCEPTORS_DLL));
 
-			return string.Empty;
+			return registered ? string.Empty : "Could not register the profiler DLLs in " + installDir;
   
 		}
  
@@ -219,7 +219,7 @@ namespace TypeMock.Deploy
 		{
 			try
 			{
-				MockWeaver_DllUnregisterServer();
+				if (MockWeaver_DllUnregisterServer() < 0) return "Could not unregister MockWeaver\n";
 
 			}
 			catch( Exception ex )
@@ -230,7 +230,7 @@ namespace TypeMock.Deploy
 
 			try
 			{
-				ProfileLinker_DllUnregisterServer();
+				if (ProfileLinker_DllUnregisterServer() < 0) return "Could not unregister ProfileLinker";
 
 			}
 			catch( Exception ex )

@@ -85,18 +85,19 @@ namespace TypeMock.Deploy
             }
         }
 
-        internal static void RegisterIsolatorProfilerDlls(string installDir)
+        internal static bool RegisterIsolatorProfilerDlls(string installDir)
         {
             // Both x86 DLLs are always registered. The x64 copies are registered only when an x64
-            // folder exists, and callers ignore the results.
-            Utils.RegisterDll(Path.Combine(installDir, "x86\\ProfileLinker.dll"));
-            Utils.RegisterDll(Path.Combine(installDir, "x86\\MockWeaver.dll"));
+            // folder exists. Every DLL is tried; false means one of them was not registered.
+            bool registered = Utils.RegisterDll(Path.Combine(installDir, "x86\\ProfileLinker.dll"))
+                & Utils.RegisterDll(Path.Combine(installDir, "x86\\MockWeaver.dll"));
 
             if (Directory.Exists(Path.Combine(installDir, "x64")))
             {
-                Utils.RegisterDll(Path.Combine(installDir, "x64\\ProfileLinker.dll"));
-                Utils.RegisterDll(Path.Combine(installDir, "x64\\MockWeaver.dll"));
+                registered &= Utils.RegisterDll(Path.Combine(installDir, "x64\\ProfileLinker.dll"))
+                    & Utils.RegisterDll(Path.Combine(installDir, "x64\\MockWeaver.dll"));
             }
+            return registered;
         }
 
 		internal static RegistryKey CreateTypemockKey()

@@ -172,11 +172,11 @@ namespace TypeMock.Deploy
 
 			RestoreIsolatorRegistry (key, installDir);
 
-			Utils.RegisterIsolatorProfilerDlls (installDir);
+			bool registered = Utils.RegisterIsolatorProfilerDlls (installDir);
 
 			publisher.GacInstall (Path.Combine(installDir, TYPEMOCK_DLL));
 			publisher.GacInstall (Path.Combine(installDir, TYPEMOCK_INTERCEPTORS_DLL));
-			return string.Empty; 
+			return registered ? string.Empty : "Could not register the profiler DLLs in " + installDir; 
 		}
 
 		private static void RestoreIsolatorRegistry(RegistryKey key, string installDir)
@@ -220,7 +220,7 @@ namespace TypeMock.Deploy
 			
 			try
 			{
-				MockWeaver_DllUnregisterServer();
+				if (MockWeaver_DllUnregisterServer() < 0) return "Could not unregister MockWeaver\n";
 			}
 			catch (Exception e)
 			{
@@ -228,7 +228,7 @@ namespace TypeMock.Deploy
 			}
 			try
 			{
-				ProfileLinker_DllUnregisterServer();
+				if (ProfileLinker_DllUnregisterServer() < 0) return "Could not unregister ProfileLinker";
 			}
 			catch (Exception e)
 			{

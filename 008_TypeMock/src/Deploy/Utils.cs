@@ -73,16 +73,18 @@ namespace TypeMock.Deploy
 			}
 		}
 
-		internal static void RegisterIsolatorProfilerDlls (string installDir)
+		internal static bool RegisterIsolatorProfilerDlls (string installDir)
 		{
-			RegisterDll (Path.Combine (installDir, @"x86\ProfileLinker.dll"));
-			RegisterDll (Path.Combine (installDir, @"x86\MockWeaver.dll"));
+			bool registered = RegisterDll (Path.Combine (installDir, @"x86\ProfileLinker.dll"))
+				& RegisterDll (Path.Combine (installDir, @"x86\MockWeaver.dll"));
 			// The x86 DLLs are always registered; the x64 ones only when that folder exists.
+			// Every DLL is tried; false means one of them was not registered.
 			if (Directory.Exists (Path.Combine (installDir, @"x64")))
 			{
-				RegisterDll (Path.Combine (installDir, @"x64\ProfileLinker.dll"));
-				RegisterDll (Path.Combine (installDir, @"x64\MockWeaver.dll"));
+				registered &= RegisterDll (Path.Combine (installDir, @"x64\ProfileLinker.dll"))
+					& RegisterDll (Path.Combine (installDir, @"x64\MockWeaver.dll"));
 			}
+			return registered;
 		}
 		internal static RegistryKey CreateTypemockKey()
 		{

@@ -68,7 +68,8 @@ namespace TypeMock.CLI.Common
 				
 				versionNumber = Utils.WriteSettingsToRegistry(key, directory);
 
-				Utils.RegisterIsolatorProfilerDlls(directory);
+				if (!Utils.RegisterIsolatorProfilerDlls(directory))
+					throw new DeployException("*** Typemock Isolator Cannot be deployed, its profiler could not be registered");
  
 			}
 			finally
