@@ -25,12 +25,12 @@ if [ -n "$missing" ]; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
 fi
 
-dotnet build "$root/002_AddressParserWebPartVisualWebPar/AddressParserWebPart.csproj"
-out="$root/002_AddressParserWebPartVisualWebPar/bin/Debug/net48"
+dotnet build "$root/AddressParserWebPart/AddressParserWebPart.csproj"
+out="$root/AddressParserWebPart/bin/Debug/net48"
 controls="$site/_CONTROLTEMPLATES/AddressParserWebPart/VisualWebPart1"
 mkdir -p "$site/bin" "$controls" "$run/logs"
 cp "$out"/*.dll "$site/bin/"
-cp "$root/002_AddressParserWebPartVisualWebPar/src/VisualWebPart1UserControl.ascx" "$controls/"
+cp "$root/AddressParserWebPart/src/VisualWebPart1/VisualWebPart1UserControl.ascx" "$controls/"
 cp "$root/stubs/SharePointSite/Default.aspx" "$root/stubs/SharePointSite/web.config" "$site/"
 
 cat > "$run/nginx.conf" <<CONF
