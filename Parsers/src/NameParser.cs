@@ -70,13 +70,13 @@ namespace Parsers
         private void ExtractLastCommaFirst(string input, Name outName)
         {
             //split into ln fn mi where mi may contain whitespace
-            string[] first = input.Split(',');
+            string[] parts = input.Split(',');
 
-            outName.Last = ExtractSuffix(first[0], outName);
+            outName.Last = ExtractSuffix(parts[0], outName);
 
             // Needs at least one comma, which Parse guarantees; anything after a second comma is
             // ignored. The part after the comma is trimmed, so "Smith, John" gives First "John".
-            string firstAndMiddle = ExtractTitle(first[1].Trim(), outName);
+            string firstAndMiddle = ExtractTitle(parts[1].Trim(), outName);
 
             string[] fm = firstAndMiddle.Split(' ');
 

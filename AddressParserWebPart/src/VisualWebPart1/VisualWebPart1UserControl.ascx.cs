@@ -25,12 +25,12 @@ namespace AddressParserWebPart.VisualWebPart1
 
         protected void InputTextChanged(object sender, EventArgs e)
         {
-            var city = Parse(InputText.Text);
-            NameFirst.Text = city.First;
-            NameLast.Text = city.Last;
-            NameMiddle.Text = city.Middle;
-            NameSuffix.Text = city.Suffix;
-            NameTitle.Text = city.Title;
+            var name = Parse(InputText.Text);
+            NameFirst.Text = name.First;
+            NameLast.Text = name.Last;
+            NameMiddle.Text = name.Middle;
+            NameSuffix.Text = name.Suffix;
+            NameTitle.Text = name.Title;
         }
 
         public Name Parse(string input)
@@ -83,14 +83,14 @@ namespace AddressParserWebPart.VisualWebPart1
             var tmpFirst = ExtractTitle(split[1].Trim(), outName);
                 // everything after the first comman
 
-            var hasFirstMiddle = tmpFirst.Split(' ');
+            var firstMiddle = tmpFirst.Split(' ');
 
-            if (hasFirstMiddle.Length > 1)
+            if (firstMiddle.Length > 1)
             {
                 // the name could be "Last, First M." so we'll deal with this case
-                outName.First = hasFirstMiddle[0];
+                outName.First = firstMiddle[0];
                 // Only the second word is kept as middle; any further words are dropped.
-                outName.Middle = hasFirstMiddle[1];
+                outName.Middle = firstMiddle[1];
             }
             else
             {
@@ -117,13 +117,13 @@ namespace AddressParserWebPart.VisualWebPart1
 
         private string ExtractSuffix(string input, Name parsingName)
         {
-            foreach (var knownSufffix in _knownSuffix)
+            foreach (var knownSuffix in _knownSuffix)
             {
-                if (input.EndsWith(knownSufffix, StringComparison.OrdinalIgnoreCase))
+                if (input.EndsWith(knownSuffix, StringComparison.OrdinalIgnoreCase))
                 {
-                    parsingName.Suffix = knownSufffix;
+                    parsingName.Suffix = knownSuffix;
                     // Removes only the trailing suffix, in any case, and the spaces before it.
-                    return input.Substring(0, input.Length - knownSufffix.Length).TrimEnd();
+                    return input.Substring(0, input.Length - knownSuffix.Length).TrimEnd();
                 }
             }
             return input;

@@ -226,13 +226,11 @@ namespace TypeMock.NAntBuild
             RegistryKey keyClassRoot = Registry.ClassesRoot;
             RegistryKey keyCLSID = Configuration.RegistryAccess.OpenSubKey ( keyClassRoot , "\\CLSID\\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\\InprocServer32" , false );
             if ( keyCLSID == null ) return null;
-            string str = ( string )keyCLSID.GetValue ( "" );
+            string path = ( string )keyCLSID.GetValue ( "" );
             keyClassRoot.Close ();
             keyCLSID.Close ();
 
-            str = Path.GetDirectoryName(str);
-
-            return str;
+            return Path.GetDirectoryName(path);
         }
         #region Private APIs
         /// <summary>

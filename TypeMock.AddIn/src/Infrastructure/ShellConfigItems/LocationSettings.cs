@@ -23,9 +23,9 @@ namespace TypeMock.AddIn.Infrastructure.ShellConfigItems
             if (currentItem != null)
                 throw new Exception("Command bar already set eariler");
             // add item under command bar
-            CommandBarConfigItem command = new CommandBarConfigItem(commandbarName);
-            rootItem = command;
-            currentItem = command;
+            CommandBarConfigItem commandBar = new CommandBarConfigItem(commandbarName);
+            rootItem = commandBar;
+            currentItem = commandBar;
             return this;
         }
 

@@ -8,8 +8,8 @@ namespace TypeMock.CLI.Common
 		/// The empty default handlers mean raising an event never hits a null delegate, even with
 		/// no subscribers.
 		/// </summary>
-		static public event LogErrorDelegate OnLogError = delegate(string g){ return; };
-		static public event LogMessageDelegate OnLogMessage = delegate(object g, string h ) { return; };
+		static public event LogErrorDelegate OnLogError = delegate(string text){ return; };
+		static public event LogMessageDelegate OnLogMessage = delegate(object importance, string text ) { return; };
 
 		internal static void LogError(string text)
 		{

@@ -167,16 +167,14 @@ namespace TypeMock.CLI.Common
 		{
 			RegistryKey classesRootkey = Registry.ClassesRoot;
 
-			RegistryKey typeMockDir = RegistryAccess.OpenSubKey(classesRootkey,@"\CLSID\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\InprocServer32", false);
-			if (typeMockDir == null) return null;
-			string path = (string)typeMockDir.GetValue("");
+			RegistryKey serverKey = RegistryAccess.OpenSubKey(classesRootkey,@"\CLSID\{E1A6A8C8-C7FA-4F97-843F-83F638EA4248}\InprocServer32", false);
+			if (serverKey == null) return null;
+			string path = (string)serverKey.GetValue("");
 
 			classesRootkey.Close();
-			typeMockDir.Close();
+			serverKey.Close();
 
-			path = System.IO.Path.GetDirectoryName(path);
-
-			return path;
+			return Path.GetDirectoryName(path);
 		}
 
 		#region Private functions

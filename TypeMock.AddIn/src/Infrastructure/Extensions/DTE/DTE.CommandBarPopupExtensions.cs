@@ -42,14 +42,13 @@ namespace TypeMock.AddIn.Infrastructure.Extensions.DTE
                 return;
             }
 
-            foreach (var item in commandBar.Controls)
+            foreach (CommandBarControl control in commandBar.Controls)
             {
-                var menu = (CommandBarControl)item;
                 // A control whose caption matches is registered instead of adding a second button
                 // with the same text.
-                if (menu.Caption == buttonText)
+                if (control.Caption == buttonText)
                 {
-                    AddinButtonRegistry.RegisterAddinButton(addinActionType, menu as CommandBarButton, command, commandBar, context, iconName, context.ApplicationObject, context.AddInInstance);
+                    AddinButtonRegistry.RegisterAddinButton(addinActionType, control as CommandBarButton, command, commandBar, context, iconName, context.ApplicationObject, context.AddInInstance);
                     return;
                 }
             }
