@@ -65,19 +65,19 @@ namespace TypeMock.Deploy
 				string typeMock = Path.Combine (sourceDirectory, TYPEMOCK_DLL);
 				// Any earlier auto-deployed copy is removed from the GAC first; on a first deploy
 				// the returned message is ignored.
-				Unpublish (autoDeployedKey, publisher, "AutoDeployedTypeMock"); 
+				Unpublish (autoDeployedKey, publisher, Utils.ISOLATOR_AUTODEPLOYED_TYPEMOCK_REGKEY); 
 				publisher.GacInstall (typeMock);			
 
 				string interceptors = Path.Combine (sourceDirectory, TYPEMOCK_INTERCEPTORS_DLL);
-				Unpublish (autoDeployedKey, publisher, "AutoDeployedInterceptors");
+				Unpublish (autoDeployedKey, publisher, Utils.ISOLATOR_AUTODEPLOYED_INTERCEPTORS_REGKEY);
 				publisher.GacInstall (interceptors);
 
 				version = Utils.WriteSettingsToRegistry (autoDeployedKey, sourceDirectory);
 
 				// These values mark the machine as auto-deployed and are what Unpublish later
 				// looks for.
-				RegistryAccess.SetNamedValue (autoDeployedKey, "AutoDeployedTypeMock", typeMock); 
-				RegistryAccess.SetNamedValue (autoDeployedKey, "AutoDeployedInterceptors", interceptors); 
+				RegistryAccess.SetNamedValue (autoDeployedKey, Utils.ISOLATOR_AUTODEPLOYED_TYPEMOCK_REGKEY, typeMock); 
+				RegistryAccess.SetNamedValue (autoDeployedKey, Utils.ISOLATOR_AUTODEPLOYED_INTERCEPTORS_REGKEY, interceptors); 
 				
 				// These entry points resolve to the DLLs next to this assembly; an error HRESULT
 				// from either fails the deploy.
@@ -149,14 +149,14 @@ namespace TypeMock.Deploy
 
 			
 			Publish publisher = new Publish();
-			string result = Unpublish (key, publisher, "AutoDeployedTypeMock"); 
+			string result = Unpublish (key, publisher, Utils.ISOLATOR_AUTODEPLOYED_TYPEMOCK_REGKEY); 
 			// Any failure stops here, so the backup values survive for another try.
 			if (result.Length != 0)
 			{
 				return result;
 			}
 
-			result = Unpublish (key, publisher, "AutoDeployedInterceptors"); 
+			result = Unpublish (key, publisher, Utils.ISOLATOR_AUTODEPLOYED_INTERCEPTORS_REGKEY); 
 			if (result.Length != 0)
 			{
 				return result; 
@@ -191,13 +191,13 @@ namespace TypeMock.Deploy
 		{
 
 			Publish publisher = new Publish(); 
-			string result = Unpublish (key, publisher, "AutoDeployedTypeMock"); 
+			string result = Unpublish (key, publisher, Utils.ISOLATOR_AUTODEPLOYED_TYPEMOCK_REGKEY); 
 			if (result.Length != 0)
 			{
 				return result; 
 			}
 
-			result = Unpublish (key, publisher, "AutoDeployedInterceptors"); 
+			result = Unpublish (key, publisher, Utils.ISOLATOR_AUTODEPLOYED_INTERCEPTORS_REGKEY); 
 			if (result.Length != 0)
 			{
 				return result; 
@@ -238,7 +238,7 @@ namespace TypeMock.Deploy
 		}
 		private static bool WasNotAutoDeployed(RegistryKey key)
 		{
-			object value = key.GetValue ("AutoDeployedTypeMock"); 
+			object value = key.GetValue (Utils.ISOLATOR_AUTODEPLOYED_TYPEMOCK_REGKEY); 
 			return value == null; 
 		}
 

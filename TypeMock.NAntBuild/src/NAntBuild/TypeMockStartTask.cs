@@ -274,7 +274,7 @@ namespace TypeMock.NAntBuild
                 // A path given with no level implies level 1.
                 if (logVerbose == string.Empty)
                 {
-                    SetEnvironmentVariable(LOG_LEVEL, "1");
+                    SetEnvironmentVariable(LOG_LEVEL, LOG_LEVEL_DEFAULT);
                 }
 
                 // Level 0 still sets the path but does not announce it.
